@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace CydeNor.Social;
+
+/// <summary>
+/// One check's result: when it ran, whether a new message had arrived, and the favourites then
+/// present.
+/// </summary>
+internal sealed record SocialNotificationSnapshot(
+    long CheckedMs,
+    bool NewMessage,
+    FavoritePresence[] Favorites);
