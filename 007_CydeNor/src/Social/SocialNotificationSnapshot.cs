@@ -10,3 +10,6 @@ internal sealed record SocialNotificationSnapshot(
     long CheckedMs,
     bool NewMessage,
     FavoritePresence[] Favorites);
+
+/// <summary>A favourite who was online at the check.</summary>
+internal sealed record FavoritePresence(string AccountId, string DisplayName);
