@@ -10,6 +10,73 @@ internal static class GolfEngineAudit
         }
     }
 
+    /// <summary>
+    /// The deterministic engine and data check behind --audit: the first failure throws, so the
+    /// process ends non-zero; a pass says so.
+    /// </summary>
+    public static void Run()
+    {
+        var holes = SoloRoundEngine.Holes;
+        Require(holes.Count == 9, "The course must have nine holes.");
+        for (var index = 0; index < holes.Count; index++)
+        {
+            var hole = holes[index];
+            Require(hole.Number == index + 1, $"Hole {index + 1} is out of order.");
+            Require(hole.Par is >= 3 and <= 5 && hole.Yards > 0, $"Hole {hole.Number} has an impossible par or length.");
+            Require(!string.IsNullOrWhiteSpace(hole.BasicReport) && !string.IsNullOrWhiteSpace(hole.DetailedReport) && !string.IsNullOrWhiteSpace(hole.GreenReport), $"Hole {hole.Number} lacks a report.");
+        }
+        var clubs = GolfEngine.Clubs;
+        Require(clubs.Count == 8 && clubs[^1].Name == "Putter", "The bag must hold eight clubs ending with the putter.");
+        Require(clubs.Zip(clubs.Skip(1)).Take(clubs.Count - 2).All(pair => pair.First.CarryYards > pair.Second.CarryYards), "Full-swing clubs must carry less as the bag goes down.");
+
+        var golf = new GolfEngine();
+        foreach (var club in clubs.Take(clubs.Count - 1))
+        {
+            var plan = new ShotPlan(club, 0, 80);
+            Require(golf.Play(plan, 42) == golf.Play(plan, 42), $"{club.Name} does not repeat for the same seed.");
+            var preview = golf.Preview(plan);
+            for (var seed = 0; seed < 200; seed++)
+            {
+                var carry = golf.Play(plan, seed).CarryYards;
+                Require(carry >= preview.MinimumCarry && carry <= preview.MaximumCarry, $"{club.Name} carried {carry} yards outside its preview.");
+            }
+        }
+        Require(Refused(() => golf.Play(new ShotPlan(new GolfClub("Driver", 300, 20, 0.01), 0, 80), 1)), "A club outside the bag was accepted.");
+        Require(Refused(() => golf.Play(new ShotPlan(clubs[0], 91, 80), 1)) && Refused(() => golf.Play(new ShotPlan(clubs[0], -91, 80), 1)), "Aim beyond 90 degrees was accepted.");
+        Require(Refused(() => golf.Play(new ShotPlan(clubs[0], 0, 0), 1)) && Refused(() => golf.Play(new ShotPlan(clubs[0], 0, 101), 1)), "Power outside 1 to 100 was accepted.");
+
+        var engine = new SoloRoundEngine();
+        var state = engine.Start(1);
+        Require(Refused(() => engine.DeclareUnplayable(state)), "An unplayable ball was declared on the tee.");
+        Require(Refused(() => engine.ResolvePenaltyRelief(state, PenaltyReliefChoice.BackOnLine)), "Relief was taken with none pending.");
+        state.Surface = BallSurface.Rough;
+        engine.DeclareUnplayable(state);
+        Require(Refused(() => engine.Play(state, new ShotPlan(clubs[2], 0, 80))), "A shot was played while relief was pending.");
+        Require(Refused(() => engine.ResolvePenaltyRelief(state, PenaltyReliefChoice.BackOnLineOutsideBunker)), "Relief outside a bunker was offered for a ball out of sand.");
+        engine.ResolvePenaltyRelief(state, PenaltyReliefChoice.Lateral);
+        Require(state.HoleStrokes == 1 && !state.ReliefRequired, "Unplayable relief must cost one stroke and end the relief.");
+        state.Surface = BallSurface.Sand;
+        engine.DeclareUnplayable(state);
+        engine.ResolvePenaltyRelief(state, PenaltyReliefChoice.BackOnLineOutsideBunker);
+        Require(state.HoleStrokes == 3 && state.Surface == BallSurface.Rough && state.DistanceYards >= 58, "Relief outside a bunker must cost two strokes and drop the ball in the rough.");
+        state.ReliefRequired = true;
+        state.PenaltyArea = PenaltyAreaKind.Yellow;
+        Require(Refused(() => engine.ResolvePenaltyRelief(state, PenaltyReliefChoice.Lateral)), "Lateral relief was allowed from a yellow penalty area.");
+        state.PenaltyArea = PenaltyAreaKind.Red;
+        engine.ResolvePenaltyRelief(state, PenaltyReliefChoice.Lateral);
+
+        const int rounds = 20;
+        var report = BalanceReport(rounds);
+        Require(report.Contains($"Completed: {rounds}; failed: 0"), "A scripted balance round did not complete.");
+        Console.WriteLine("Fairway audit passed.");
+    }
+
+    private static bool Refused(Action action)
+    {
+        try { action(); return false; }
+        catch (Exception exception) when (exception is InvalidOperationException or ArgumentException) { return true; }
+    }
+
     public static string BalanceReport(int rounds = 500)
     {
         var scores = new List<int>();

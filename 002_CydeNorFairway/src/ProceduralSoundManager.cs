@@ -108,6 +108,8 @@ public sealed class ProceduralSoundManager : IDisposable
         Add("water-splash", AssetOr("water-splash.wav", WaterSplash));
         Add("ball-rolling", BallRolling());
         Add("cup-rattle", CupRattle());
+        // A soft swell of filtered noise: the breeze of the course between shots.
+        Add("course-ambience", Noise(3, .3, 60));
     }
     private void Add(string name, byte[] wave)
     {
