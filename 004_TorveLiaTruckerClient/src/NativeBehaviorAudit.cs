@@ -288,8 +288,8 @@ internal static class NativeBehaviorAudit
                     FormWindowState.Minimized) == false,
             "A hidden or minimized Windows client uses its notification-area path instead.",
             failures);
-        // The target of 2,000 must carry a grouping separator. The project sets
-        // InvariantGlobalization, so this does not depend on the user's locale.
+        // The target of 2,000 must carry a grouping separator. FormatEventProgress formats with
+        // the invariant culture, so this does not depend on the user's locale.
         Require(
             TruckerApiClient.FormatEventProgress(
                     "community",
