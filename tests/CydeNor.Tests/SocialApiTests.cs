@@ -32,6 +32,10 @@ public class SocialApiTests
         Assert.Equal(new SocialPlayer("a1", "Ann", "favorite"), Assert.Single(players));
         Assert.Equal("Ann, favorite", players[0].ToString());
         Assert.Equal(["/api/social/relationships", "/api/social/online", "/api/social/conversations"], handler.Requests.Select(r => r.Path));
+        var notifications = new FakeHandler(HttpStatusCode.OK, """{"checkedMs":9,"newMessage":true,"favorites":[{"accountId":"a1","displayName":"Ann"}]}""");
+        var snapshot = await new SocialApi(FakeHandler.Client(notifications)).NotificationsAsync(5);
+        Assert.Equal((9L, true, "a1"), (snapshot.CheckedMs, snapshot.NewMessage, snapshot.Favorites[0].AccountId));
+        Assert.Equal("/api/social/notifications?since=5", notifications.Requests[0].Path);
     }
 
     [Fact]

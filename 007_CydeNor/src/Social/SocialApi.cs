@@ -31,6 +31,9 @@ public sealed class SocialApi(HttpClient http)
     public Task<SocialPlayer[]> OnlineAsync() => Get<SocialPlayer[]>($"{Route}/online");
     public Task<SocialPlayer[]> ConversationsAsync() => Get<SocialPlayer[]>($"{Route}/conversations");
 
+    /// <summary>What changed since the last check, for the lobby's social sounds.</summary>
+    internal Task<SocialNotificationSnapshot> NotificationsAsync(long sinceMs) => Get<SocialNotificationSnapshot>($"{Route}/notifications?since={sinceMs}");
+
     public async Task ChangeAsync(string accountId, string action) =>
         (await Read(await http.PostAsJsonAsync($"{Route}/relationships/{Uri.EscapeDataString(accountId)}", new { action }))).Dispose();
 

@@ -25,6 +25,17 @@ internal static class UnifiedSessionHandoff
         return argument is null ? null : ConsumeFile(argument["--session-handoff=".Length..].Trim('"'), out _);
     }
 
+    /// <summary>
+    /// The launcher's side of ConsumeLaunchArgument: writes the token to a new file and returns the
+    /// argument that names it.
+    /// </summary>
+    public static string WriteLaunchArgument(string token, string? messagesHost)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"cydenor-handoff-{Guid.NewGuid():N}.bin");
+        WriteFile(path, token, messagesHost);
+        return "--session-handoff=" + path;
+    }
+
     public static void StoreForExistingInstance(string token, string? messagesHost)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(PendingPath)!);
