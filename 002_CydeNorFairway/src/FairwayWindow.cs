@@ -50,7 +50,7 @@ public sealed class FairwayWindow : Window
         Button(actions, "New r_ound", NewRound);
         Button(actions, "Sound settin_gs", SoundSettings);
         Button(actions, "_Help", ShowHelp);
-        Row(panel, "Relief _choice", relief);
+        Row(panel, "Relie_f choice", relief);
         reliefButton = Button(panel, "_Take relief", TakeRelief);
         Row(panel, "Round histor_y", history);
         AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
@@ -203,7 +203,7 @@ public sealed class FairwayWindow : Window
         "Choose a club, aim and power, then Alt+V previews the shot and Enter or Alt+S swings.\r\n" +
         "Aim is in degrees: negative aims left, positive aims right. On the green use the putter; power sets the putt's length.\r\n" +
         "Alt+D describes the club. Alt+R reads the course report. Alt+E reads the scorecard.\r\n" +
-        "A ball in a penalty area needs relief: choose an option with Alt+C and take it with Alt+T. Alt+U declares a ball unplayable.\r\n" +
+        "A ball in a penalty area needs relief: choose an option with Alt+F and take it with Alt+T. Alt+U declares a ball unplayable.\r\n" +
         "Alt+N moves to the next hole once the ball is holed. Alt+O starts a new round. Alt+G opens sound settings.\r\n" +
         "The round is saved after every stroke and resumes when Fairway opens again.").ShowDialog();
 
