@@ -63,8 +63,7 @@ public sealed class FairwayWindow : Window
         Loaded += (_, _) =>
         {
             club.Focus();
-            var hole = SoloRoundEngine.CurrentHole(state);
-            Announce(resumed is null ? $"New round. Hole {hole.Number}, {hole.Name}. {hole.BasicReport}" : $"Round resumed. {engine.CourseReport(state)}");
+            Announce(resumed is null ? $"New round. {HoleIntroduction()}" : $"Round resumed. {engine.CourseReport(state)}");
             PlayAmbience();
         };
         Closed += (_, _) => sounds.Dispose();
@@ -89,7 +88,6 @@ public sealed class FairwayWindow : Window
         try { outcome = engine.Play(state, plan); }
         catch (Exception exception) when (exception is InvalidOperationException or ArgumentException) { Announce(exception.Message); return; }
         Save();
-        ShowState();
         var text = detailed ? outcome.FullResult : outcome.ShortAnnouncement;
         if (state.RoundComplete) text += $" Round complete. {Scorecard()}";
         else if (state.HoleComplete) text += " Choose Next hole to continue.";
@@ -127,12 +125,10 @@ public sealed class FairwayWindow : Window
         if (engine.AdvanceHole(state))
         {
             Save();
-            var hole = SoloRoundEngine.CurrentHole(state);
-            Announce($"Hole {hole.Number}, {hole.Name}. {hole.BasicReport}");
+            Announce(HoleIntroduction());
             PlayAmbience();
         }
         else Announce(state.RoundComplete ? $"The round is complete. {Scorecard()}" : "Finish this hole first.");
-        ShowState();
     }
 
     private void NewRound()
@@ -140,9 +136,14 @@ public sealed class FairwayWindow : Window
         store.Delete();
         state = engine.Start(Random.Shared.Next());
         ShowState();
-        var hole = SoloRoundEngine.CurrentHole(state);
-        Announce($"New round. Hole {hole.Number}, {hole.Name}. {hole.BasicReport}");
+        Announce($"New round. {HoleIntroduction()}");
         PlayAmbience();
+    }
+
+    private string HoleIntroduction()
+    {
+        var hole = SoloRoundEngine.CurrentHole(state);
+        return $"Hole {hole.Number}, {hole.Name}. {hole.BasicReport}";
     }
 
     private string Scorecard()
