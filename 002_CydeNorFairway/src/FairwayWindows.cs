@@ -79,9 +79,11 @@ public sealed class SoloRoundEngine
         // 100 + 2 * 7919 = 15938. Large serials can overflow int and wrap, which is still
         // deterministic.
         var seed = state.SeedBase + state.ShotSerial * 7919;
-        // The serial is advanced before the shot is resolved, so a shot that throws (wrong club)
-        // still consumes a seed.
+        // The serial is advanced before the club is checked, so a refused shot (wrong club) still
+        // consumes a seed but adds no stroke.
         state.ShotSerial++;
+        if (state.Surface == BallSurface.Green && plan.Club.Name != "Putter") throw new InvalidOperationException("Use the putter on the green.");
+        if (state.Surface != BallSurface.Green && plan.Club.Name == "Putter") throw new InvalidOperationException("The putter is available on the green.");
         state.HoleStrokes++;
         state.TotalStrokes++;
         var outcome = state.Surface == BallSurface.Green
@@ -237,7 +239,6 @@ public sealed class SoloRoundEngine
 
     private RoundShotOutcome PlayFullShot(SoloRoundState state, ShotPlan plan, int seed, int previousDistance, int previousLateral, BallSurface previousSurface)
     {
-        if (plan.Club.Name == "Putter") throw new InvalidOperationException("The putter is available on the green.");
         var result = golf.Play(plan, Conditions(state), seed);
         // Distances are whole yards measured along the hole; lateral offsets are signed, with
         // negative meaning left of center.
@@ -328,7 +329,6 @@ public sealed class SoloRoundEngine
 
     private RoundShotOutcome PlayPutt(SoloRoundState state, ShotPlan plan, int seed)
     {
-        if (plan.Club.Name != "Putter") throw new InvalidOperationException("Use the putter on the green.");
         var random = new Random(seed);
         var hole = CurrentHole(state);
         // Full power (100) rolls about 42 feet before speed error.

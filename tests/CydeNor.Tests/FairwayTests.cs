@@ -42,19 +42,24 @@ public class FairwayTests
     {
         var engine = new SoloRoundEngine();
         var state = engine.Start(3);
+        Assert.Throws<InvalidOperationException>(() => engine.Play(state, new ShotPlan(Clubs[7], 0, 50)));
+        Assert.Equal((0, 0, 1), (state.HoleStrokes, state.TotalStrokes, state.ShotSerial));
         state.Surface = BallSurface.Green;
         Assert.Throws<InvalidOperationException>(() => engine.Play(state, new ShotPlan(Clubs[5], 0, 50)));
         Assert.Throws<InvalidOperationException>(() => engine.Preview(state, new ShotPlan(Clubs[0], 0, 50)));
         Assert.False(engine.AdvanceHole(state));
         RoundShotOutcome outcome;
+        var putts = 0;
         do
         {
             state.GreenDistanceFeet = 4;
             outcome = engine.Play(state, new ShotPlan(Clubs[7], 1, 10));
+            putts++;
         }
-        while (!outcome.Holed && state.HoleStrokes < 50);
+        while (!outcome.Holed && putts < 50);
         Assert.True(outcome.Holed && state.HoleComplete);
-        Assert.Equal(new HoleScore(1, 4, state.HoleStrokes), Assert.Single(state.Scores));
+        Assert.Equal(new HoleScore(1, 4, putts), Assert.Single(state.Scores));
+        Assert.Equal(putts, state.TotalStrokes);
         Assert.Throws<InvalidOperationException>(() => engine.Play(state, new ShotPlan(Clubs[7], 1, 10)));
         Assert.True(engine.AdvanceHole(state));
         Assert.Equal((1, 168, BallSurface.Tee), (state.HoleIndex, state.DistanceYards, state.Surface));
