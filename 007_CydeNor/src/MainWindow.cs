@@ -26,6 +26,7 @@ internal sealed class MainWindow : Window
     private readonly string messagesHost = $@"Local\CydeNor.Messages.{Guid.NewGuid():N}";
     private readonly EventWaitHandle messagesSignal;
     private readonly RegisteredWaitHandle messagesWait;
+    private readonly long startedMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     private readonly DispatcherTimer notifications = new() { Interval = TimeSpan.FromSeconds(15) };
     private readonly ListBox menu = new();
     private readonly TextBlock status = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
@@ -101,6 +102,7 @@ internal sealed class MainWindow : Window
         socialWindow = new SocialWindow(this, social, account, tab, SocialSounds.PresenceEnabled(account), enabled => SocialSounds.SavePresencePreference(account, enabled));
         socialWindow.Closed += (_, _) => socialWindow = null;
         socialWindow.Show();
+        socialWindow.Activate();
     }
 
     /// <summary>Asks the social service what changed since the last check and plays its cues; a failed check waits for the next.</summary>
@@ -110,7 +112,7 @@ internal sealed class MainWindow : Window
         checking = true;
         try
         {
-            var snapshot = await social.NotificationsAsync(lastSnapshot?.CheckedMs ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+            var snapshot = await social.NotificationsAsync(lastSnapshot?.CheckedMs ?? startedMs);
             var cues = snapshot.CuesSince(lastSnapshot, SocialSounds.PresenceEnabled(account));
             lastSnapshot = snapshot;
             SocialSounds.Play(cues.Message, cues.SignedIn, cues.SignedOut);

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
 
@@ -21,7 +22,14 @@ public static class ModuleMessagesShortcut
             if (e.Key != Key.M || Keyboard.Modifiers != (ModifierKeys.Control | ModifierKeys.Shift)) return;
             e.Handled = true;
             // The lobby may have closed since the module started; then there is nothing to wake.
-            if (EventWaitHandle.TryOpenExisting(name, out var host)) using (host) host.Set();
+            // The module is in front, so it lets the lobby take the foreground before waking it.
+            if (EventWaitHandle.TryOpenExisting(name, out var host)) using (host) { AllowSetForegroundWindow(AnyProcess); host.Set(); }
         }));
     }
+
+    // ASFW_ANY: any process may set the foreground window.
+    private const int AnyProcess = -1;
+
+    [DllImport("user32.dll")]
+    private static extern bool AllowSetForegroundWindow(int processId);
 }
