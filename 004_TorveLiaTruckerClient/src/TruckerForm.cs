@@ -6,7 +6,7 @@ using System.Globalization;
 
 /// <summary>
 /// The Trucker client's main window: main tabs with their subcategories, filled from the server's
-/// LiveSnapshot, and the static rules that the behaviour check names.
+/// LiveSnapshot, and the static rules that the behavior check names.
 /// </summary>
 internal sealed class TruckerForm : Form
 {
@@ -183,7 +183,7 @@ internal sealed class TruckerForm : Form
     }
 
     /// <summary>
-    /// Written to the behaviour check: true for a user close with exitRequested and no tray
+    /// Written to the behavior check: true for a user close with exitRequested and no tray
     /// support, false when the tray is supported.
     /// </summary>
     public static bool ShouldHideOnUserClose(bool supportsBackgroundTray, bool exitRequested, CloseReason closeReason) =>

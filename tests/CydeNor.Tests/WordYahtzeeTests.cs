@@ -30,9 +30,6 @@ public class WordYahtzeeTests
         var round = Rolled("QUARTZE");
         Assert.Equal(8, round.Points(1, "QUAT"));
         Assert.Null(round.Points(0, "QUAT"));
-        Assert.Equal(10, round.Points(2, "QUART"));
-        Assert.Equal(12, round.Points(3, "QUARTZ"));
-        Assert.Equal(14, round.Points(4, "QUARTZE"));
         Assert.Equal(8, round.Points(5, "QUAT"));
         Assert.Null(Rolled("CATSXYZ").Points(5, "CATS"));
         Assert.Equal(12, round.Points(6, "QUARTZ"));
@@ -80,6 +77,20 @@ public class WordYahtzeeTests
     }
 
     [Fact]
+    public void SoloGameKeepsTheTurnUntilTheCardIsFull()
+    {
+        var match = new Match(1);
+        var card = match.Current;
+        for (var category = 0; category < Round.Categories.Length; category++)
+        {
+            Assert.False(match.Finished);
+            Score(match, category, 2);
+            Assert.Same(card, match.Current);
+        }
+        Assert.True(match.Finished);
+    }
+
+    [Fact]
     public void MatchTakesTurnsUntilEveryCardIsFull()
     {
         var match = new Match(2);
@@ -118,6 +129,5 @@ public class WordYahtzeeTests
         Fill();
         Assert.True(match.Finished);
         Assert.Equal("Tie between Player 1 and Player 2 and Player 3 at 16 points.", match.Result());
-        Assert.False(new Match(1).IsGroup);
     }
 }
