@@ -53,6 +53,8 @@ public partial class DrawPokerTableWindow : Window
     private bool warned;
     private int reconnectDelay = 3;
     private ClientWebSocket socket;
+    // A WebSocket takes one send at a time, so a second command waits for the first.
+    private readonly SemaphoreSlim sendLock = new(1, 1);
 
     public DrawPokerTableWindow(string tableId, string handoffCode, bool observing)
     {
@@ -263,14 +265,16 @@ public partial class DrawPokerTableWindow : Window
         bool active = Bool(state, "active");
         isBettingTurn = active && Bool(state, "isYourTurn");
         turnPlayer = Str(state, "turnPlayerName");
+        long previousDeadline = deadlineAt;
         // The deadline is Unix time in milliseconds. Zero means no countdown, and TurnTimer_Tick
         // skips it.
         deadlineAt = active && state.TryGetProperty("deadlineAt", out JsonElement deadline) &&
             deadline.TryGetInt64(out long deadlineTicks)
             ? deadlineTicks
             : 0;
-        // Each turn update re-arms the five-second warning, so it can sound once per turn.
-        warned = false;
+        // A new deadline re-arms the five-second warning, so it sounds once per turn; a repeated
+        // update for the same turn keeps it.
+        if (deadlineAt != previousDeadline) warned = false;
         if (active) turnTimer.Start();
         else turnTimer.Stop();
         // "Your turn" is spoken only when the turn passes to this player. Repeated turn updates
@@ -383,7 +387,16 @@ public partial class DrawPokerTableWindow : Window
             AddHistory("Not connected yet.");
             return;
         }
-        await SendJsonAsync(new { type = "input", text = command, requestId = Guid.NewGuid().ToString("N") }, lifetime.Token);
+        try
+        {
+            await SendJsonAsync(new { type = "input", text = command, requestId = Guid.NewGuid().ToString("N") }, lifetime.Token);
+        }
+        catch (Exception ex) when (ex is WebSocketException or InvalidOperationException or OperationCanceledException)
+        {
+            // The connection dropped after the check above; the command is dropped with it.
+            AddHistory("Connection interrupted: " + ex.Message);
+            return;
+        }
         // Any draw action ends this player's draw, so the selection and its highlight are cleared.
         // The clearing happens only after the send completed.
         if (stage == "draw" && (command.StartsWith("discard") || command is "stand" or "f" or "fold"))
@@ -401,7 +414,9 @@ public partial class DrawPokerTableWindow : Window
     {
         if (socket == null) return;
         byte[] bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(message));
-        await socket.SendAsync(bytes, WebSocketMessageType.Text, true, token);
+        await sendLock.WaitAsync(token);
+        try { await socket.SendAsync(bytes, WebSocketMessageType.Text, true, token); }
+        finally { sendLock.Release(); }
     }
 
     private async void Command_Click(object sender, RoutedEventArgs e)
@@ -486,7 +501,11 @@ public partial class DrawPokerTableWindow : Window
             AddHistory("Not connected yet.");
             return;
         }
-        await SendJsonAsync(new { type = observing ? "takeSeat" : "observeTable" }, lifetime.Token);
+        try { await SendJsonAsync(new { type = observing ? "takeSeat" : "observeTable" }, lifetime.Token); }
+        catch (Exception ex) when (ex is WebSocketException or InvalidOperationException or OperationCanceledException)
+        {
+            AddHistory("Connection interrupted: " + ex.Message);
+        }
         CardsList.Focus();
     }
 
