@@ -112,9 +112,9 @@ public sealed class SoloRoundEngine
         else if (choice == PenaltyReliefChoice.BackOnLine)
         {
             state.DistanceYards = state.ReliefBackOnLineDistance;
-            // Back-on-the-line from a bunker keeps the ball inside the lateral band -28..-8 used
-            // for the hole 1 bunker test, so the dropped ball is still sand there.
-            state.LateralYards = state.UnplayableFromBunker ? Math.Clamp(state.LateralYards, -28, -8) : 0;
+            // Back-on-the-line from a bunker keeps the ball's offset from the center line, so the
+            // dropped ball is still in the same bunker.
+            if (!state.UnplayableFromBunker) state.LateralYards = 0;
             state.Surface = state.UnplayableFromBunker ? BallSurface.Sand : BallSurface.Rough;
         }
         else if (choice == PenaltyReliefChoice.Lateral)
@@ -159,14 +159,17 @@ public sealed class SoloRoundEngine
         if (state.Surface is BallSurface.Tee or BallSurface.Green or BallSurface.Holed) throw new InvalidOperationException("Unplayable-ball relief is available here for balls in the general area or bunker.");
         state.ReliefRequired = true;
         state.ReliefForUnplayableBall = true; state.UnplayableFromBunker = state.Surface == BallSurface.Sand; state.PenaltyArea = PenaltyAreaKind.None;
-        // From a bunker the back-on-the-line point is 5 yards further back but capped at 52 yards,
-        // keeping it inside the hole 1 bunker band (22..52). Elsewhere it is 10 yards back, capped
-        // at the tee distance: 300 yards out on a 320-yard hole gives 310.
-        state.ReliefBackOnLineDistance = state.UnplayableFromBunker ? Math.Min(52, state.DistanceYards + 5) : Math.Min(CurrentHole(state).Yards, state.DistanceYards + 10);
+        // The far edge (yards from the hole) and inner edge (yards from the center line) of each
+        // hole's bunker band in PlayFullShot.
+        var (bunkerFarEdge, bunkerInnerEdge) = CurrentHole(state).Number switch { 4 => (145, 8), 5 => (28, 6), 6 => (225, 13), 7 => (35, 7), 8 => (28, 5), 9 => (125, 12), _ => (52, 8) };
+        // From a bunker the back-on-the-line point is 5 yards further back but no further than the
+        // bunker's far edge, e.g. 52 yards on hole 1. Elsewhere it is 10 yards back, capped at the
+        // tee distance: 300 yards out on a 320-yard hole gives 310.
+        state.ReliefBackOnLineDistance = state.UnplayableFromBunker ? Math.Min(bunkerFarEdge, state.DistanceYards + 5) : Math.Min(CurrentHole(state).Yards, state.DistanceYards + 10);
         state.ReliefLateralDistance = state.DistanceYards;
-        // Lateral relief moves the ball 4 yards toward the center line. In a bunker it is then
-        // clamped to -28..-8 so it stays in sand, e.g. -10 + 4 = -6 is clamped to -8.
-        state.ReliefLateralYards = state.UnplayableFromBunker ? Math.Clamp(state.LateralYards + 4, -28, -8) : state.LateralYards < 0 ? state.LateralYards + 4 : state.LateralYards - 4;
+        // Lateral relief moves the ball 4 yards toward the center line. In a bunker it stops at the
+        // bunker's inner edge so it stays in sand, e.g. -10 + 4 = -6 stops at -8 on hole 1.
+        state.ReliefLateralYards = state.UnplayableFromBunker ? (state.LateralYards < 0 ? Math.Min(state.LateralYards + 4, -bunkerInnerEdge) : Math.Max(state.LateralYards - 4, bunkerInnerEdge)) : state.LateralYards < 0 ? state.LateralYards + 4 : state.LateralYards - 4;
         var message = state.UnplayableFromBunker ? "Ball declared unplayable in the bunker. Stroke-and-distance, back-on-the-line in the bunker, or lateral relief in the bunker costs one penalty stroke. Back-on-the-line relief outside the bunker costs two." : "Ball declared unplayable. Choose stroke-and-distance, back-on-the-line, or lateral relief. Each option adds one penalty stroke.";
         state.ReliefCause = state.UnplayableFromBunker ? "You declared the ball unplayable in the bunker." : $"You declared the ball unplayable in the {state.Surface.ToString().ToLowerInvariant()}.";
         state.History.Add(message); return message;
@@ -288,10 +291,10 @@ public sealed class SoloRoundEngine
         if (state.DistanceYards <= 8)
         {
             state.Surface = BallSurface.Green;
-            // Yards along the hole are turned into feet (times 3, squared as 9) and combined with
-            // the lateral offset, which is used as-is. The result is floored at 3 feet. For
-            // example, 4 yards out and 2 yards across gives sqrt(144 + 4), about 12.2 feet.
-            state.GreenDistanceFeet = Math.Max(3, Math.Sqrt((state.DistanceYards * state.DistanceYards * 9) + (absoluteLateral * absoluteLateral)));
+            // Yards along and across the hole are turned into feet (times 3, squared as 9) and
+            // combined. The result is floored at 3 feet. For example, 4 yards out and 2 yards
+            // across gives sqrt(144 + 36), about 13.4 feet.
+            state.GreenDistanceFeet = Math.Max(3, Math.Sqrt((state.DistanceYards * state.DistanceYards * 9) + (absoluteLateral * absoluteLateral * 9)));
             return new RoundShotOutcome($"{plan.Club.Name}, {plan.PowerPercent} percent. The ball carried {result.CarryYards} yards and rolled {result.RollYards}. Green, {Math.Round(state.GreenDistanceFeet)} feet from the cup.", $"Green. {Math.Round(state.GreenDistanceFeet)} feet from the cup.", result, false);
         }
         var left = hole.Number == 1 && state.DistanceYards is >= 22 and <= 52 && state.LateralYards is <= -8 and >= -28;

@@ -38,6 +38,31 @@ public class FairwayTests
     }
 
     [Fact]
+    public void UnplayableReliefInARightSideBunkerStaysInThatBunker()
+    {
+        var engine = new SoloRoundEngine();
+        var state = engine.Start(5);
+        (state.HoleIndex, state.Surface, state.DistanceYards, state.LateralYards) = (3, BallSurface.Sand, 120, 20);
+        engine.DeclareUnplayable(state);
+        engine.ResolvePenaltyRelief(state, PenaltyReliefChoice.BackOnLine);
+        Assert.Equal((125, 20, BallSurface.Sand), (state.DistanceYards, state.LateralYards, state.Surface));
+        engine.DeclareUnplayable(state);
+        engine.ResolvePenaltyRelief(state, PenaltyReliefChoice.Lateral);
+        Assert.Equal((125, 16), (state.DistanceYards, state.LateralYards));
+    }
+
+    [Fact]
+    public void AGreenLieTurnsItsSidewaysYardsIntoFeet()
+    {
+        var engine = new SoloRoundEngine();
+        var state = engine.Start(1);
+        (state.Surface, state.DistanceYards) = (BallSurface.Fairway, 40);
+        engine.Play(state, new ShotPlan(Clubs[6], 5, 80));
+        Assert.Equal((BallSurface.Green, 5, 4), (state.Surface, state.DistanceYards, state.LateralYards));
+        Assert.Equal(3 * Math.Sqrt(5 * 5 + 4 * 4), state.GreenDistanceFeet, 6);
+    }
+
+    [Fact]
     public void GreenNeedsThePutterAndAHoledPuttCompletesTheHole()
     {
         var engine = new SoloRoundEngine();
