@@ -260,8 +260,8 @@ internal static class NativeBehaviorAudit
         }
         Require(
             TruckerForm.ShouldHideOnUserClose(
-                supportsBackgroundTray: false,
-                exitRequested: true,
+                supportsBackgroundTray: true,
+                exitRequested: false,
                 CloseReason.UserClosing),
             "Alt+F4 and the window Close command honor notification-area operation.",
             failures);

@@ -183,11 +183,11 @@ internal sealed class TruckerForm : Form
     }
 
     /// <summary>
-    /// Written to the behavior check: true for a user close with exitRequested and no tray
-    /// support, false when the tray is supported.
+    /// A user close hides the window to the notification area when the tray is supported and no
+    /// explicit Exit was requested.
     /// </summary>
     public static bool ShouldHideOnUserClose(bool supportsBackgroundTray, bool exitRequested, CloseReason closeReason) =>
-        closeReason == CloseReason.UserClosing && exitRequested && !supportsBackgroundTray;
+        closeReason == CloseReason.UserClosing && !exitRequested && supportsBackgroundTray;
 
     public static bool ShouldAnnounceNotificationInApp(bool supportsBackgroundTray, FormWindowState windowState) =>
         supportsBackgroundTray && windowState == FormWindowState.Normal;
