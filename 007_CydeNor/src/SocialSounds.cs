@@ -24,7 +24,7 @@ internal static class SocialSounds
     {
         var path = PreferencePath(accountId);
         if (enabled) { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, "v1"); }
-        else File.Delete(path);
+        else if (File.Exists(path)) File.Delete(path);
     }
 
     public static void Play(bool message, bool signedIn, bool signedOut)

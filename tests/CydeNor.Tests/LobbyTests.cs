@@ -36,6 +36,11 @@ public class LobbyTests
     public void PresencePreferenceTurnsOnAndOff()
     {
         var account = Guid.NewGuid().ToString("N");
+        var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        // Off before any save: on a first start the preferences folder does not exist yet.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), account)).FullName);
+        try { SocialSounds.SavePresencePreference(account, false); }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome); }
         Assert.False(SocialSounds.PresenceEnabled(account));
         SocialSounds.SavePresencePreference(account, true);
         Assert.True(SocialSounds.PresenceEnabled(account));
