@@ -237,12 +237,14 @@ public sealed class OnlineWindow : Window
         var message = "";
         foreach (var play in newEvents)
         {
-            message = play.Result is "started" ? Catalog.T("newStarted")
+            var line = play.Result is "started" ? Catalog.T("newStarted")
                 : play.Result is "forfeited" ? Catalog.T("onlineForfeitResult")
                 : string.Format(Catalog.T("matchup"), Catalog.T(play.Pitch), Catalog.T(play.Action), Catalog.T(play.Result));
-            if (play.Scored > 0) message += " " + string.Format(Catalog.T("scored"), play.Scored, Catalog.T(play.Side == 0 ? "away" : "home"));
-            if (play.HalfEnded) message += " " + Catalog.T("halfEnd");
-            history.Items.Add(message); lastSequence = play.Sequence;
+            if (play.Scored > 0) line += " " + string.Format(Catalog.T("scored"), play.Scored, Catalog.T(play.Side == 0 ? "away" : "home"));
+            if (play.HalfEnded) line += " " + Catalog.T("halfEnd");
+            history.Items.Add(line); lastSequence = play.Sequence;
+            // Every new play is spoken, so two plays that arrive in one poll are both heard.
+            message = message.Length == 0 ? line : message + " " + line;
         }
         if (newEvents.Length is not 0)
         {
