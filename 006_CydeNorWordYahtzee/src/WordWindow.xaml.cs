@@ -213,7 +213,7 @@ public partial class WordWindow : Window
             e.Handled = true;
             // Repeats are ignored so holding R cannot use up all rerolls.
             if (RollButton.IsEnabled && !e.IsRepeat) Roll_Click(RollButton, e);
-            else if (!e.IsRepeat) Announce(round.Finished ? "Game complete." : round.Rolls == 3 ? "No rerolls left." : "Release a die before rerolling.");
+            else if (!e.IsRepeat) Announce(round.Finished ? "Game complete." : mustScoreZero ? "Choose an open category and score zero." : round.Rolls == 3 ? "No rerolls left." : "Release a die before rerolling.");
         }
         else if (e.Key == Key.D) { e.Handled = true; ReadDice(); }
         else if (e.Key == Key.T) { e.Handled = true; Announce(TurnDescription()); }
