@@ -6,7 +6,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
 using CydeNor.Social;
-using W = System.Windows.Controls;
 
 namespace CydeNor;
 
@@ -44,7 +43,7 @@ sealed class SocialWindow : Window {
         factory.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
         history.ItemTemplate = new() { VisualTree = factory };
         ScrollViewer.SetHorizontalScrollBarVisibility(history, ScrollBarVisibility.Disabled);
-        W.DockPanel root = new() { Margin = new Thickness(16) };
+        DockPanel root = new() { Margin = new Thickness(16) };
         Content = root;
         AutomationProperties.SetLiveSetting(status, AutomationLiveSetting.Polite);
         DockPanel.SetDock(status, Dock.Bottom);

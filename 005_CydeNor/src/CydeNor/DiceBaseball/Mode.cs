@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text.Json;
-using Hand = System.Windows.Controls.StackPanel;
 
 namespace CydeNor.DiceBaseball;
 
@@ -313,7 +312,7 @@ public sealed class ModeWindow : System.Windows.Window
         // Plain HTTP is accepted only for a loopback host.
         if (Server.Scheme != "https" && !(Server.IsLoopback && Server.Scheme == "http")) throw new ArgumentException("Use HTTPS or loopback HTTP.");
         Title = Catalog.T("modeTitle"); Width = 480; SizeToContent = System.Windows.SizeToContent.Height;
-        var panel = new Hand { Margin = new(20) };
+        var panel = new System.Windows.Controls.StackPanel { Margin = new(20) };
         var record = SoloRecord.Load();
         panel.Children.Add(new System.Windows.Controls.TextBlock { Text = string.Format(Catalog.T("soloRecord"), record.Wins, record.Losses), TextWrapping = System.Windows.TextWrapping.Wrap });
         foreach (var online in new[] { false, true })
