@@ -305,10 +305,10 @@ public sealed class SoloRoundEngine
         var leftSand = hole.Number == 8 && state.DistanceYards is >= 8 and <= 28 && state.LateralYards is <= -5 and >= -30;
         var protectedFront = hole.Number == 9 && state.DistanceYards is >= 95 and <= 125 && state.LateralYards is <= -12 and >= -28;
         var deepLeft = hole.Number == 3 && yardsPlayed is >= 205 and <= 290 && state.LateralYards <= -13;
-        var leftTrees = hole.Number == 7 && yardsPlayed is >= 185 and <= 265 && state.LateralYards >= 13;
+        var rightTrees = hole.Number == 7 && yardsPlayed is >= 185 and <= 265 && state.LateralYards >= 13;
         // Sideways limit for a fairway lie; beyond it the ball is in rough. Hole 8 is narrower,
         // and stretches of holes 3, 4 and 6 narrow further.
-        var sandLimit = hole.Number switch
+        var fairwayLimit = hole.Number switch
         {
             3 when state.DistanceYards > 185 => 13,
             4 when state.DistanceYards <= 125 => 12,
@@ -318,7 +318,7 @@ public sealed class SoloRoundEngine
         };
         var isSand = left || right || centralLeft || rightSandSpot || shortSand || leftSand || protectedFront;
         // Order of precedence: sand, then trees, then fairway or rough by lateral distance.
-        state.Surface = isSand ? BallSurface.Sand : deepLeft || leftTrees ? BallSurface.Trees : absoluteLateral <= sandLimit ? BallSurface.Fairway : BallSurface.Rough;
+        state.Surface = isSand ? BallSurface.Sand : deepLeft || rightTrees ? BallSurface.Trees : absoluteLateral <= fairwayLimit ? BallSurface.Fairway : BallSurface.Rough;
         var summary = state.Surface switch
         {
             BallSurface.Fairway => "Fairway",
@@ -345,7 +345,7 @@ public sealed class SoloRoundEngine
         // Drift uses aim plus the hole's fixed break in degrees over the distance rolled, limited
         // to the cup distance.
         var sideways = Math.Tan((plan.AimDegrees + breakFactor) * Math.PI / 180) * Math.Min(actual, state.GreenDistanceFeet);
-        var holed = actual >= state.GreenDistanceFeet;
+        var reachedCup = actual >= state.GreenDistanceFeet;
         var overshoot = actual - state.GreenDistanceFeet;
         var offline = Math.Sqrt(overshoot * overshoot + sideways * sideways);
         // The allowed overshoot grows with putt length. A 20-foot putt gives 0.32 + 0.12 = 0.44
@@ -365,7 +365,7 @@ public sealed class SoloRoundEngine
         // Residual distance is floored at 0.2 feet, so a missed putt never leaves a zero-length
         // putt.
         state.GreenDistanceFeet = Math.Max(0.2, offline);
-        var length = !holed ? "short" : overshoot > 0 ? "beyond" : "from";
+        var length = !reachedCup ? "short" : overshoot > 0 ? "beyond" : "from";
         var lateral = sideways < -0.4 ? " left of" : sideways > 0.4 ? " right of" : " from";
         var text = $"Putt traveled {Math.Round(actual, 1)} feet and stopped {Math.Round(state.GreenDistanceFeet, 1)} feet{lateral} the cup.";
         if (length == "short") text = $"Putt stopped short, {Math.Round(state.GreenDistanceFeet, 1)} feet from the cup.";
