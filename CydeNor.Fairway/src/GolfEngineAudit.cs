@@ -112,7 +112,7 @@ internal static class GolfEngineAudit
                     var holeNumber = SoloRoundEngine.CurrentHole(state).Number;
                     // A fixed aim per hole offsets each green's break, since the script has no
                     // other way to read the putt.
-                    var feet = holeNumber switch
+                    var aim = holeNumber switch
                     {
                         1 => 1,
                         2 => -2,
@@ -126,7 +126,7 @@ internal static class GolfEngineAudit
                     };
                     // Putter power is the green distance divided by 0.42, clamped to 1 to 100
                     // percent.
-                    engine.Play(state, new ShotPlan(GolfEngine.Clubs[7], feet, Math.Clamp((int)Math.Round(state.GreenDistanceFeet / .42), 1, 100)));
+                    engine.Play(state, new ShotPlan(GolfEngine.Clubs[7], aim, Math.Clamp((int)Math.Round(state.GreenDistanceFeet / .42), 1, 100)));
                     continue;
                 }
 
